@@ -43,6 +43,7 @@ namespace WebRTC_CSWrapper
         {
             int test = webrtc_audioprocessing_get_handlesize();
             _handle = Marshal.AllocHGlobal(test);
+            Marshal.FreeHGlobal(_handle);
             // The out parameter overwrites _handle with the handle the native side creates, and
             // every later call uses that value.
             return webrtc_audioprocessing_create(out _handle);
@@ -114,11 +115,11 @@ namespace WebRTC_CSWrapper
         public int TestCopyArray(float[] inArray, float[] outArray)
         {
             
-            IntPtr w = Marshal.AllocHGlobal(outArray.Length * 4);
+            IntPtr w = Marshal.AllocHGlobal(7 * 4);
             int test = testCopyArray(inArray, w);
-            Marshal.Copy(w, outArray, 0, 7);
+            Marshal.Copy(w, outArray, 0, Math.Min(outArray.Length, 7));
             Marshal.FreeHGlobal(w);
-            return 0;
+            return test;
         }
 
     }

@@ -113,9 +113,12 @@ namespace WebRTC_CSWrapper.Tests
         [Fact]
         public void TestCopyArrayCopiesSevenValues()
         {
-            var copy = new float[7];
-            new WebRTC_VoiceEngine().TestCopyArray(new float[] { 1, 2, 3, 4, 5, 6, 7 }, copy);
-            Assert.Equal(new float[] { 1, 2, 3, 4, 5, 6, 7 }, copy);
+            var engine = new WebRTC_VoiceEngine();
+            float[] values = { 1, 2, 3, 4, 5, 6, 7 }, copy = new float[7], shortCopy = new float[3];
+            engine.TestCopyArray(values, copy);
+            engine.TestCopyArray(values, shortCopy);
+            Assert.Equal(values, copy);
+            Assert.Equal(new float[] { 1, 2, 3 }, shortCopy);
         }
     }
 }
