@@ -55,8 +55,7 @@ namespace WebRTC_CSWrapper
         {
             // The same rate goes in as the input, output and reverse rate, so played and recorded
             // frames must both be sampled at sample_rate_hz (16000).
-            int a = webrtc_audioprocessing_init(_handle, sample_rate_hz, sample_rate_hz, sample_rate_hz, delayCorrectionActive, echoSuppressionLevel, noiseSuppressionActive, noiseSuppressionLevel);
-            return a;
+            return webrtc_audioprocessing_init(_handle, sample_rate_hz, sample_rate_hz, sample_rate_hz, delayCorrectionActive, echoSuppressionLevel, noiseSuppressionActive, noiseSuppressionLevel);
         }
         public int SetNoiseSuppression(int active)
         {
@@ -109,8 +108,7 @@ namespace WebRTC_CSWrapper
         /// </summary>
         public int Get_delay_metrics(ref int median, ref int std, ref float fraction_poor_delays)
         {
-            int test = webrtc_get_delay_metrics(_handle, ref median, ref std, ref fraction_poor_delays);
-            return test;
+            return webrtc_get_delay_metrics(_handle, ref median, ref std, ref fraction_poor_delays);
         }
         public int TestCopyArray(float[] inArray, float[] outArray)
         {
