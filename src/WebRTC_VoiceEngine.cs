@@ -41,8 +41,8 @@ namespace WebRTC_CSWrapper
         }
         public int Create()
         {
-            int test = webrtc_audioprocessing_get_handlesize();
-            _handle = Marshal.AllocHGlobal(test);
+            int handleSize = webrtc_audioprocessing_get_handlesize();
+            _handle = Marshal.AllocHGlobal(handleSize);
             Marshal.FreeHGlobal(_handle);
             // The out parameter overwrites _handle with the handle the native side creates, and
             // every later call uses that value.
@@ -85,22 +85,22 @@ namespace WebRTC_CSWrapper
             // back. outbuffer.Length sets how many samples come back; for example, 160 floats need
             // 640 bytes.
             IntPtr w = Marshal.AllocHGlobal(outbuffer.Length * 4);     
-            int test = webrtc_audioprocessing_record(_handle, recbuffer, w, delay_ms);
+            int status = webrtc_audioprocessing_record(_handle, recbuffer, w, delay_ms);
             // Copy before freeing, because reading after FreeHGlobal would touch released memory.
             Marshal.Copy(w, outbuffer, 0, outbuffer.Length);
             Marshal.FreeHGlobal(w);
-            return test;
+            return status;
 
         }
         public int Record_int(short[] recbuffer, short[] outbuffer, int delay_ms)
         {
             IntPtr w = Marshal.AllocHGlobal(outbuffer.Length * 4);
-            int test = webrtc_audioprocessing_record_int(_handle, recbuffer, w, delay_ms);
+            int status = webrtc_audioprocessing_record_int(_handle, recbuffer, w, delay_ms);
             // The copy length comes from outbuffer, so recbuffer and outbuffer are expected to
             // hold the same frame size.
             Marshal.Copy(w, outbuffer, 0, outbuffer.Length);
             Marshal.FreeHGlobal(w);
-            return test;
+            return status;
         }
         /// <summary>
         /// The native side fills median, std and fraction_poor_delays through the refs, and the
@@ -114,10 +114,10 @@ namespace WebRTC_CSWrapper
         {
             
             IntPtr w = Marshal.AllocHGlobal(7 * 4);
-            int test = testCopyArray(inArray, w);
+            int status = testCopyArray(inArray, w);
             Marshal.Copy(w, outArray, 0, Math.Min(outArray.Length, 7));
             Marshal.FreeHGlobal(w);
-            return test;
+            return status;
         }
 
     }
