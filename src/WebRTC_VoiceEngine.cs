@@ -84,22 +84,22 @@ namespace WebRTC_CSWrapper
             // The native call writes the cleaned frame into unmanaged memory, which is then copied
             // back. outbuffer.Length sets how many samples come back; for example, 160 floats need
             // 640 bytes.
-            IntPtr w = Marshal.AllocHGlobal(outbuffer.Length * 4);     
-            int status = webrtc_audioprocessing_record(_handle, recbuffer, w, delay_ms);
+            IntPtr block = Marshal.AllocHGlobal(outbuffer.Length * 4);     
+            int status = webrtc_audioprocessing_record(_handle, recbuffer, block, delay_ms);
             // Copy before freeing, because reading after FreeHGlobal would touch released memory.
-            Marshal.Copy(w, outbuffer, 0, outbuffer.Length);
-            Marshal.FreeHGlobal(w);
+            Marshal.Copy(block, outbuffer, 0, outbuffer.Length);
+            Marshal.FreeHGlobal(block);
             return status;
 
         }
         public int Record_int(short[] recbuffer, short[] outbuffer, int delay_ms)
         {
-            IntPtr w = Marshal.AllocHGlobal(outbuffer.Length * 4);
-            int status = webrtc_audioprocessing_record_int(_handle, recbuffer, w, delay_ms);
+            IntPtr block = Marshal.AllocHGlobal(outbuffer.Length * 4);
+            int status = webrtc_audioprocessing_record_int(_handle, recbuffer, block, delay_ms);
             // The copy length comes from outbuffer, so recbuffer and outbuffer are expected to
             // hold the same frame size.
-            Marshal.Copy(w, outbuffer, 0, outbuffer.Length);
-            Marshal.FreeHGlobal(w);
+            Marshal.Copy(block, outbuffer, 0, outbuffer.Length);
+            Marshal.FreeHGlobal(block);
             return status;
         }
         /// <summary>
@@ -113,10 +113,10 @@ namespace WebRTC_CSWrapper
         public int TestCopyArray(float[] inArray, float[] outArray)
         {
             
-            IntPtr w = Marshal.AllocHGlobal(7 * 4);
-            int status = testCopyArray(inArray, w);
-            Marshal.Copy(w, outArray, 0, Math.Min(outArray.Length, 7));
-            Marshal.FreeHGlobal(w);
+            IntPtr block = Marshal.AllocHGlobal(7 * 4);
+            int status = testCopyArray(inArray, block);
+            Marshal.Copy(block, outArray, 0, Math.Min(outArray.Length, 7));
+            Marshal.FreeHGlobal(block);
             return status;
         }
 
